@@ -558,8 +558,8 @@ namespace WebLibrary {
             if (counter >= endpos) {
                 throw new ApplicationException("Malformed HTML, error F1. See position " + pos.ToString() + ": " + HTML);
             }
-            // EndFirstPos points at the '>' of the start tag, so the innerHTML taken later begins
-            // with that '>' character.
+            // EndFirstPos points at the '>' of the start tag; the innerHTML taken later begins
+            // just after it.
             EndFirstPos = counter;
             // Attribute parsing starts just after the first whitespace following "<form" and stops
             // at the '>' found above; counter is the exclusive end.
@@ -688,9 +688,9 @@ namespace WebLibrary {
             // outerHTML covers from the '<' of the start tag through the 7 characters of
             // "</form>".
             outerHTML = HTML.Substring(StartPos, EndPos + 7 - StartPos);
-            innerHTML = HTML.Substring(EndFirstPos, EndPos - EndFirstPos);
+            innerHTML = HTML.Substring(EndFirstPos + 1, EndPos - EndFirstPos - 1);
 
-            int counter = EndFirstPos;
+            int counter = EndFirstPos + 1;
             int endpos2 = EndPos;
             int next;
             System.Text.StringBuilder sb = new StringBuilder();

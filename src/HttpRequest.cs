@@ -515,10 +515,10 @@ namespace WebLibrary
 					// use method GET for the next request
 					method = "GET";
 
-					// sometimes the location is invalid e.g. just an absolute path instead of a full uri - in this case attempt to build a full uri using the base uri
+					// the location may be relative e.g. just an absolute path instead of a full uri - it is resolved against the current uri
 					try
 					{
-						uri = new Uri(response.Location);
+						uri = new Uri(uri, response.Location);
 					}
 					catch (UriFormatException)
 					{
@@ -625,9 +625,9 @@ namespace WebLibrary
 				// if there's no proxy to be used then just create an SSL stream
 				if (proxy == null || proxy.IsBypassed(new Uri("https://" + uri.Host.ToString() + (uri.Port > 0 ? ":" + uri.Port.ToString() : "") + uri.PathAndQuery)))
 				{
-					// The direct TLS connection always goes to port 443, whatever port the URI
-					// names.
-					return new SSLStream(uri.Host, 443, Timeout);
+					// The direct TLS connection goes to the port the URI names, or 443 when it
+					// names none.
+					return new SSLStream(uri.Host, uri.Port > 0 ? uri.Port : 443, Timeout);
 				}
 				// proxy address
 				else
@@ -830,9 +830,13 @@ namespace WebLibrary
 			// if we're using a http proxy then include the host name in the resource
 			if (ifusinghttpproxy)
 			{
-				// The port of the URI is not included in the absolute form written for the proxy.
+				// The port of the URI, when it names one, is included in the absolute form written for the proxy.
 				builder.Append("http://");
 				builder.Append(uri.Host);
+				if (uri.Port > 0)
+				{
+					builder.Append(":" + uri.Port.ToString());
+				}
 			}
 
 			builder.Append(uri.PathAndQuery);

@@ -69,7 +69,7 @@ namespace WebLibrary
 					Forms[hf.Name] = hf;
 					forms_stack.Push(hf);
 				}
-				else if(temppos < HTML.Length-7 && HTML_lower.Substring(temppos,7) == "</form>")
+				else if(temppos <= HTML.Length-7 && HTML_lower.Substring(temppos,7) == "</form>")
 				{
 					// Closes the most recently opened form, so nested forms are closed innermost
 					// first.
@@ -232,9 +232,8 @@ namespace WebLibrary
 			// characters is left as is.
 			for(int pos = String.IndexOf('%') ; pos != -1 && pos < String.Length-2 ; pos = String.IndexOf('%',pos+1))
 			{
-				// The first hex digit is accepted only in the range 0-9 or a-d, so escapes from
-				// %E0 upward stay as written.
-				if(Char.IsDigit(String[pos+1]) || (Char.ToLower(String[pos+1]) >= 'a' && Char.ToLower(String[pos+1]) <= 'd'))
+				// The first hex digit is accepted in the range 0-9 or a-f, as the second one is.
+				if(Char.IsDigit(String[pos+1]) || (Char.ToLower(String[pos+1]) >= 'a' && Char.ToLower(String[pos+1]) <= 'f'))
 				{
 					if(Char.IsDigit(String[pos+2]) || (Char.ToLower(String[pos+2]) >= 'a' && Char.ToLower(String[pos+2]) <= 'f'))
 					{
