@@ -50,6 +50,11 @@ namespace WebLibrary.Tests
 				Assert.Equal("text/plain", response.ContentType);
 				Assert.Equal("by close", Body(response));
 			}
+			using (TestServer server = new TestServer(request => "garbage\r\n\r\n"))
+			{
+				WebException invalid = Assert.Throws<WebException>(() => Create(server.Url + "/").GetResponse());
+				Assert.Equal(WebExceptionStatus.ServerProtocolViolation, invalid.Status);
+			}
 		}
 
 		[Fact]

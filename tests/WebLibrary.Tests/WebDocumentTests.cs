@@ -69,6 +69,21 @@ namespace WebLibrary.Tests
 		}
 
 		[Fact]
+		public void ClosingTagsVoidTagsAndTextareasFollowTheirRules()
+		{
+			WebDocument document = Parse("<DIV Class=Box><span>a</i>b</span><hr><TextArea name=t value=kept>typed</TextArea><textarea name=u>typed</textarea></DIV>");
+			HTMLElement div = document.Body.SubElements[0];
+			Assert.Equal("div", div.Tag);
+			Assert.Equal("Box", div.Properties["class"]);
+			Assert.Equal(4, div.SubElements.Count);
+			Assert.Equal("ab", div.SubElements[0].InnerText);
+			Assert.Empty(div.SubElements[1].SubElements);
+			Assert.Equal("kept", div.AllGetElements("textarea", "t", null)[0].Properties["value"]);
+			Assert.Equal("typed", div.AllGetElements("textarea", "u", null)[0].Properties["value"]);
+			Assert.Throws<ApplicationException>(() => Parse("<p =x>"));
+		}
+
+		[Fact]
 		public void MalformedHtmlThrowsUnlessTolerated()
 		{
 			WebSession session = new WebSession();
