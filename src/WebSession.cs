@@ -152,25 +152,7 @@ namespace WebLibrary
 
 		private void Request(string URL, byte[] Data)
 		{
-			WebResponse response = null;
-			byte[] body;
-			try
-			{
-				response = CreateRequest(URL,Data).GetResponse();
-				body = Receive(response);
-			}
-			catch(Exception e)
-			{
-				if(OperationError != null)
-				{
-					OperationError(URL,Data,e,response);
-				}
-				throw;
-			}
-			if(OperationCompleted != null)
-			{
-				OperationCompleted(URL,Data,body,response);
-			}
+			Complete(URL,Data,null,null);
 		}
 
 		private void AsyncRequest(string URL, byte[] Data)
@@ -192,13 +174,20 @@ namespace WebLibrary
 		private void ResponseCallback(IAsyncResult AsyncResult)
 		{
 			object[] state = (object[])AsyncResult.AsyncState;
-			string URL = (string)state[1];
-			byte[] Data = (byte[])state[2];
+			Complete((string)state[1],(byte[])state[2],(WebRequest)state[0],AsyncResult);
+		}
+
+		/// <summary>
+		/// Gets the response, of a new request or of the asynchronous call that has ended, reads it into Document and raises
+		/// OperationCompleted; a failure raises OperationError and is thrown on by a synchronous call only.
+		/// </summary>
+		private void Complete(string URL, byte[] Data, WebRequest Request, IAsyncResult AsyncResult)
+		{
 			WebResponse response = null;
 			byte[] body;
 			try
 			{
-				response = ((WebRequest)state[0]).EndGetResponse(AsyncResult);
+				response = AsyncResult == null ? CreateRequest(URL,Data).GetResponse() : Request.EndGetResponse(AsyncResult);
 				body = Receive(response);
 			}
 			catch(Exception e)
@@ -206,6 +195,10 @@ namespace WebLibrary
 				if(OperationError != null)
 				{
 					OperationError(URL,Data,e,response);
+				}
+				if(AsyncResult == null)
+				{
+					throw;
 				}
 				return;
 			}
@@ -263,9 +256,10 @@ namespace WebLibrary
 					}
 				}
 			}
-			MemoryStream body = new MemoryStream();
-			Response.GetResponseStream().CopyTo(body);
-			string html = encoding.GetString(body.ToArray());
+			MemoryStream stream = new MemoryStream();
+			Response.GetResponseStream().CopyTo(stream);
+			byte[] body = stream.ToArray();
+			string html = encoding.GetString(body);
 			if(preprocesshtml != null)
 			{
 				html = preprocesshtml(html);
@@ -278,7 +272,7 @@ namespace WebLibrary
 			{
 				throw new HTMLParseException(e.Message,e,html);
 			}
-			return body.ToArray();
+			return body;
 		}
 
 		#endregion
