@@ -228,7 +228,7 @@ namespace WebLibrary
 				{
 					pos = endpos;
 				}
-				else if(temppos <= endpos-6 && HTMLlower.Substring(temppos,6) == "<form ")
+				else if(temppos <= endpos-6 && HTMLlower.Substring(temppos,5) == "<form" && (Char.IsWhiteSpace(HTMLchars[temppos+5]) || HTMLchars[temppos+5] == '>'))
 				{
 					HTMLForm hf = new HTMLForm(document);
 					pos = temppos + hf.InternalStartParse(HTML,temppos,endpos-temppos,HTMLlower,HTMLchars);

@@ -331,9 +331,9 @@ namespace WebLibrary {
                             string v;
                             if (n.Length > 0) {
                                 if (element.Properties["type"].ToLower().CompareTo("checkbox") == 0) {
-                                    // The checkbox branch only sees checked boxes, so the value
-                                    // sent is always "on", not the box's own value attribute.
-                                    v = element.Properties.Contains("checked") ? "on" : "off";
+                                    // The checkbox branch only sees checked boxes, which send
+                                    // their own value attribute, or "on" when they have none.
+                                    v = element.Properties.Contains("checked") ? (element.Properties.Contains("value") ? element.Properties["value"] : "on") : "off";
                                 } else if (element.Tag.ToLower().CompareTo("select") == 0) {
                                     // A select sends the first option marked selected; with none
                                     // marked it falls back to the select's own value attribute,
@@ -528,15 +528,15 @@ namespace WebLibrary {
             int pos = startpos;
             int endpos = startpos + len;
             int next, counter;
-            // Returns 0 when the text at startpos is not "<form" followed by whitespace, so the
-            // caller can tell this tag is not a form start; a bare "<form>" with no attributes is
-            // not matched here.
-            if (HTMLlower.Substring(startpos, 5) != "<form" || !Char.IsWhiteSpace((HTMLlower[startpos + 5]))) {
+            // Returns 0 when the text at startpos is not "<form" followed by whitespace or by the
+            // '>' of a bare "<form>", so the caller can tell this tag is not a form start.
+            if (HTMLlower.Substring(startpos, 5) != "<form" || !(Char.IsWhiteSpace(HTMLlower[startpos + 5]) || HTMLlower[startpos + 5] == '>')) {
                 return 0;
             }
             Active = true;
             StartPos = startpos;
-            int wspace = FirstWhiteSpace(HTML, pos, len);
+            // The character after "<form": attributes follow it, and for "<form>" there are none.
+            int wspace = startpos + 5;
             bool InQuotes = false;
             for (counter = pos; counter < endpos; counter++) {
                 if (HTMLchars[counter] == '\"') {
@@ -756,11 +756,14 @@ namespace WebLibrary {
 
         /// <summary>
         /// Without uploads the body is the URL-encoded string as ASCII bytes and the session
-        /// ContentType is left as it is; with uploads a multipart body is built and ContentType is
-        /// set to match.
+        /// ContentType is left as it is, unless an earlier upload left it multipart; with uploads
+        /// a multipart body is built and ContentType is set to match.
         /// </summary>
         private byte[] PrepareData(string SubmitName, string SubmitValue) {
             if (uploadedfiles.Count == 0) {
+                if (document.Session.ContentType.StartsWith("multipart/form-data")) {
+                    document.Session.ContentType = "application/x-www-form-urlencoded";
+                }
                 return System.Text.Encoding.ASCII.GetBytes(GetUrlEncodedParameters(SubmitName, SubmitValue));
             }
             List<string> names = new List<string>();

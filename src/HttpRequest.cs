@@ -452,8 +452,11 @@ namespace WebLibrary
 			WebAsyncResult asyncresult = new WebAsyncResult(Callback, State, true);
 			// set the waithandle
 			asyncresult.WaitHandle.Set();
-			// call the callback
-			Callback.Invoke(asyncresult);
+			// call the callback, if there is one
+			if (Callback != null)
+			{
+				Callback.Invoke(asyncresult);
+			}
 
 			// return the WebAsyncResult
 			return asyncresult;
@@ -509,11 +512,22 @@ namespace WebLibrary
 				// close the stream
 				stream.Close();
 
-				// keep looping while we get redirect status codes and get a location back
-				while (response.StatusCode == HttpStatusCode.Found && AllowAutoRedirect && response.Location != null)
+				// keep looping while we get redirect status codes and get a location back, for 50 redirects at the most
+				int redirects = 0;
+				while ((response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.MovedPermanently || response.StatusCode == HttpStatusCode.SeeOther || response.StatusCode == HttpStatusCode.TemporaryRedirect || response.StatusCode == HttpStatusCode.PermanentRedirect) && AllowAutoRedirect && response.Location != null)
 				{
-					// use method GET for the next request
-					method = "GET";
+					if (++redirects > 50)
+					{
+						throw new WebException("Too many automatic redirections were attempted.", null, WebExceptionStatus.ProtocolError, response);
+					}
+
+					// 307 and 308 repeat the request as it was; the others use method GET, without the body, for the next request
+					if (response.StatusCode != HttpStatusCode.TemporaryRedirect && response.StatusCode != HttpStatusCode.PermanentRedirect)
+					{
+						method = "GET";
+						this.requeststream = new MemoryStream();
+						ContentLength = -1;
+					}
 
 					// the location may be relative e.g. just an absolute path instead of a full uri - it is resolved against the current uri
 					try
@@ -574,6 +588,8 @@ namespace WebLibrary
 		/// </summary>
 		public override WebResponse EndGetResponse(IAsyncResult AsyncResult)
 		{
+			// wait for the worker thread, so that its response is returned and no second request is made
+			AsyncResult.AsyncWaitHandle.WaitOne();
 			return GetResponse();
 		}
 
@@ -713,8 +729,9 @@ namespace WebLibrary
 					string resp = "";
 					while (!complete)
 					{
-						// The loop keeps reading until it sees a blank line. The fixed 10000-byte
-						// buffer bounds the size of the proxy reply.
+						// The loop keeps reading until it sees a blank line, the proxy closes the
+						// connection or the fixed 10000-byte buffer, which bounds the size of the
+						// proxy reply, is full.
 						int b = socket.Receive(buffer, bytesread, buffer.Length - bytesread, SocketFlags.None);
 						bytesread += b;
 						// test to see if we've got the full response
@@ -727,6 +744,10 @@ namespace WebLibrary
 							{
 								complete = true;
 							}
+						}
+						else
+						{
+							complete = true;
 						}
 					}
 
@@ -798,8 +819,11 @@ namespace WebLibrary
 				// indicates that the response is ready
 				webasyncresult.WaitHandle.Set();
 
-				// call the callback
-				webasyncresult.Callback.Invoke(webasyncresult);
+				// call the callback, if there is one
+				if (webasyncresult.Callback != null)
+				{
+					webasyncresult.Callback.Invoke(webasyncresult);
+				}
 			}
 		}
 
@@ -887,8 +911,8 @@ namespace WebLibrary
 
 			// add the host header
 			builder.Append("Host: ");
-			// The Host header carries no port, even for non-default ports.
-			builder.Append(uri.Host);
+			// The Host header carries the port when the URI names one.
+			builder.Append(uri.Authority);
 			builder.Append("\r\n");
 
 			// A length of zero writes no Content-Length header, so an empty POST goes out without
@@ -931,8 +955,8 @@ namespace WebLibrary
 					builder.Append("\r\n");
 				}
 
-				// add proxy authorization header
-				if (Proxy != null && Proxy.Credentials != null && Proxy.Credentials.GetCredential(uri, "Basic") != null)
+				// add proxy authorization header when the request goes to a http proxy; a tunnel or a direct connection reaches the target server
+				if (ifusinghttpproxy && Proxy != null && Proxy.Credentials != null && Proxy.Credentials.GetCredential(uri, "Basic") != null)
 				{
 					// get the username and password from the credentials cache
 					NetworkCredential cred = Proxy.Credentials.GetCredential(uri, "Basic");

@@ -61,7 +61,7 @@ namespace WebLibrary
 					temppos++;
 				}
 				// The bound keeps the 6-character Substring inside the string.
-				if(temppos < HTML.Length-6 && HTML_lower.Substring(temppos,6) == "<form ")
+				if(temppos < HTML.Length-6 && HTML_lower.Substring(temppos,5) == "<form" && (Char.IsWhiteSpace(charsHTML[temppos+5]) || charsHTML[temppos+5] == '>'))
 				{
 					HTMLForm hf = new HTMLForm(this);
 					// InternalStartParse returns how many characters it consumed from temppos.
@@ -69,10 +69,10 @@ namespace WebLibrary
 					Forms[hf.Name] = hf;
 					forms_stack.Push(hf);
 				}
-				else if(temppos <= HTML.Length-7 && HTML_lower.Substring(temppos,7) == "</form>")
+				else if(temppos <= HTML.Length-7 && forms_stack.Count > 0 && HTML_lower.Substring(temppos,7) == "</form>")
 				{
 					// Closes the most recently opened form, so nested forms are closed innermost
-					// first.
+					// first; a closing tag with no form open is skipped as an element.
 					HTMLForm hf = (HTMLForm)forms_stack.Pop();
 					Forms[hf.Name].InternalEndParse(HTML,temppos,HTML_lower,charsHTML);
 					pos = temppos + 7;
@@ -200,10 +200,9 @@ namespace WebLibrary
 		public static string HTMLDecode(string String)
 		{
 			String = String.Replace("&quot;","\"");
-			String = String.Replace("&amp;","&");
 			String = String.Replace("&lt;","<");
 			String = String.Replace("&gt;",">");
-			String = String.Replace("&trade;","\x99");
+			String = String.Replace("&trade;","\u2122");
 			String = String.Replace("&nbsp;","\xA0");
 			String = String.Replace("&cent;","\xA2");
 			String = String.Replace("&pound;","\xA3");
@@ -228,6 +227,8 @@ namespace WebLibrary
 			String = String.Replace("&frac12;","\xBD");
 			String = String.Replace("&times;","\xD7");
 			String = String.Replace("&divide;","\xF7");
+			// Last of the entities, so that an escaped entity such as "&amp;lt;" stays "&lt;".
+			String = String.Replace("&amp;","&");
 			// The loop stops two characters before the end, so a '%' without two following
 			// characters is left as is.
 			for(int pos = String.IndexOf('%') ; pos != -1 && pos < String.Length-2 ; pos = String.IndexOf('%',pos+1))
@@ -266,9 +267,9 @@ namespace WebLibrary
 
 			for(int i=chars.GetLowerBound(0);i<=chars.GetUpperBound(0);i++)
 			{
-				// Characters with codes of 256 or more match no branch and are left out of the
-				// result.
-				if(chars[i] < 256)
+				// Characters beyond ASCII are sent as the %XX bytes of the session's encoding, the
+				// one that pages are read with.
+				if(chars[i] < 128)
 				{
 					if(Char.IsLetterOrDigit(chars[i]))
 					{
@@ -435,6 +436,16 @@ namespace WebLibrary
 						// Encode as %XX format to be safe		
 						str.AppendFormat("%{0}{1}",Convert.ToString(chars[i]/16,16).ToUpper(),Convert.ToString(chars[i]%16,16).ToUpper());
 					}
+				}
+				else
+				{
+					// a surrogate pair is one character
+					int count = Char.IsHighSurrogate(chars[i]) && i < chars.GetUpperBound(0) ? 2 : 1;
+					foreach(byte b in WebSession.Encoding.GetBytes(chars,i,count))
+					{
+						str.AppendFormat("%{0:X2}",b);
+					}
+					i += count-1;
 				}
 			}
 			return str.ToString();
@@ -630,6 +641,11 @@ namespace WebLibrary
 				// Searches backwards from just before the "/../" for the slash that starts the
 				// preceding segment.
 				pos2 = s.LastIndexOf("/",pos1-1);
+				// Above the root there is no segment to remove, and only the ".." goes.
+				if(pos2 <= s.IndexOf("://")+2)
+				{
+					pos2 = pos1;
+				}
 				pos1 += 3;
 				s = s.Substring(0,pos2) + s.Substring(pos1);
 			}

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace WebLibrary.Tests
@@ -82,13 +83,33 @@ namespace WebLibrary.Tests
 			using (TestServer server = new TestServer(request =>
 				request.StartsWith("POST /relative") ? "HTTP/1.1 302 Found\r\nLocation: /next?x=1\r\nContent-Length: 0\r\n\r\n" :
 				request.StartsWith("GET /absolute") ? "HTTP/1.1 302 Found\r\nLocation: " + target.Url + "/moved\r\nContent-Length: 0\r\n\r\n" :
+				request.StartsWith("GET /permanent") ? "HTTP/1.1 301 Moved Permanently\r\nLocation: /next\r\nContent-Length: 0\r\n\r\n" :
+				request.StartsWith("POST /keep") ? "HTTP/1.1 307 Temporary Redirect\r\nLocation: /kept\r\nContent-Length: 0\r\n\r\n" :
+				request.StartsWith("GET /loop") ? "HTTP/1.1 302 Found\r\nLocation: /loop\r\nContent-Length: 0\r\n\r\n" :
 				TestServer.Ok("next")))
 			{
+				byte[] data = Encoding.ASCII.GetBytes("a=1");
 				HttpRequest request = Create(server.Url + "/relative");
 				request.Method = "POST";
+				request.GetRequestStream().Write(data, 0, data.Length);
 				HttpResponse response = (HttpResponse)request.GetResponse();
 				Assert.Equal("next", Body(response));
 				Assert.StartsWith("GET /next?x=1 HTTP/1.1", server.Request);
+				Assert.DoesNotContain("Content-Length", server.Request);
+
+				Assert.Equal("next", Body(Create(server.Url + "/permanent").GetResponse()));
+				Assert.StartsWith("GET /next HTTP/1.1", server.Request);
+
+				request = Create(server.Url + "/keep");
+				request.Method = "POST";
+				request.GetRequestStream().Write(data, 0, data.Length);
+				Assert.Equal("next", Body(request.GetResponse()));
+				Assert.StartsWith("POST /kept HTTP/1.1", server.Request);
+				Assert.EndsWith("\r\n\r\na=1", server.Request);
+
+				Task<WebException> loop = Task.Run(() => Assert.Throws<WebException>(() => Create(server.Url + "/loop").GetResponse()));
+				Assert.True(loop.Wait(10000));
+				Assert.Equal(WebExceptionStatus.ProtocolError, loop.Result.Status);
 				Assert.Equal(server.Url + "/next?x=1", response.ResponseUri.ToString());
 
 				Assert.Equal("target", Body(Create(server.Url + "/absolute").GetResponse()));
@@ -122,6 +143,16 @@ namespace WebLibrary.Tests
 					Thread.Sleep(20);
 				}
 				Assert.Equal("async", body);
+			}
+
+			// EndGetResponse called at once waits for the call that is under way instead of making a second one
+			using (TestServer slow = new TestServer(request => { Thread.Sleep(300); return TestServer.Ok("slow"); }))
+			{
+				HttpRequest request = Create(slow.Url + "/");
+				IAsyncResult pending = request.BeginGetResponse(result => { }, null);
+				Assert.Equal("slow", Body(request.EndGetResponse(pending)));
+				Assert.True(pending.IsCompleted);
+				Assert.Single(slow.Requests);
 			}
 
 			// nothing listens on the port of a server that has stopped
@@ -162,6 +193,8 @@ namespace WebLibrary.Tests
 			using (TestServer proxy = new TestServer(request =>
 				!request.StartsWith("CONNECT") ? TestServer.Ok("proxied") :
 				request.Contains("Proxy-Authorization: Basic dTpw") ? "HTTP/1.0 200 Connection established\r\n\r\n" :
+				// a reply that stops before its blank line, after which the proxy closes the connection
+				request.StartsWith("CONNECT example.invalid:8444") ? "HTTP/1.0 403 Forbidden\r\n" :
 				"HTTP/1.0 407 Proxy Authentication Required\r\n\r\n"))
 			{
 				HttpRequest request = Create("http2://example.invalid:8081/page?q=1");
@@ -177,11 +210,18 @@ namespace WebLibrary.Tests
 				Assert.StartsWith("CONNECT example.invalid:8443 HTTP/1.0\r\n", proxy.Requests[1]);
 				Assert.Contains("Proxy-Authorization: Basic dTpw\r\n", proxy.Requests[1]);
 				Assert.StartsWith("GET /tunnel HTTP/1.1", proxy.Request);
+				Assert.DoesNotContain("Proxy-Authorization", proxy.Request);
 
 				request = Create("https2://example.invalid:8443/refused");
 				request.Proxy = new WebProxy("http://127.0.0.1:" + proxy.Port);
 				WebException refused = Assert.Throws<WebException>(() => request.GetResponse());
 				Assert.Equal(WebExceptionStatus.ConnectFailure, refused.Status);
+
+				request = Create("https2://example.invalid:8444/cut");
+				request.Proxy = new WebProxy("http://127.0.0.1:" + proxy.Port);
+				Task<WebException> cut = Task.Run(() => Assert.Throws<WebException>(() => request.GetResponse()));
+				Assert.True(cut.Wait(5000));
+				Assert.Equal(WebExceptionStatus.ConnectFailure, cut.Result.Status);
 			}
 		}
 

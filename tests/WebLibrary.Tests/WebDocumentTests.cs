@@ -66,6 +66,9 @@ namespace WebLibrary.Tests
 			WebDocument document = Parse("<form name=a action=x.html>Find <input name=q></form>");
 			Assert.Equal("Find ", document.Forms["a"].InnerText);
 			Assert.Equal("q", document.Forms["a"].GetElement("input", null, null, 0).Properties["name"]);
+			// a form start tag without attributes, and a closing tag that closes no form
+			Assert.Equal("q=1", Parse("<form><input name=q value=1></form>").Forms[""].GetUrlEncodedParameters());
+			Assert.Equal("q=1", Parse("</form><div><form><input name=q value=1></form></div>").Forms[""].GetUrlEncodedParameters());
 		}
 
 		[Fact]
@@ -135,6 +138,7 @@ namespace WebLibrary.Tests
 			Assert.EndsWith("&ta=long+text&map.x=3&map.y=4", form.GetUrlEncodedParameters("map", null));
 			Assert.Equal("http2://host:81/go?lang=en&" + form.GetUrlEncodedParameters(), form.GetFormQuery());
 			Assert.Equal("http2://host:81/dir/page.html?", Parse("<form name=n>\n</form>").Forms["n"].GetFormQuery());
+			Assert.Equal("t=%C3%A9+%D0%96+%26%3D&c=yes", Parse("<form name=n><input name=t value=\"\u00e9 \u0416 &=\"><input type=checkbox name=c value=yes checked></form>").Forms["n"].GetUrlEncodedParameters());
 		}
 
 		[Fact]

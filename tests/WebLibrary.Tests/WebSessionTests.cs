@@ -104,6 +104,11 @@ namespace WebLibrary.Tests
 			Assert.Contains("Content-Type: multipart/form-data; boundary=", server.Request);
 			Assert.Contains("Content-Disposition: form-data; name=\"q\"\r\n\r\nv\r\n", server.Request);
 			Assert.Contains("Content-Disposition: form-data; name=\"up\"; filename=\"data.bin\"\r\nContent-Type: application/octet-stream\r\n\r\n\u0000\u0001\u00ff\r\n", server.Request);
+
+			// a later submission without files is URL-encoded again
+			session.Get(server.Url + "/forms.html");
+			session.Document.Forms["p"].Submit();
+			Assert.Contains("Content-Type: application/x-www-form-urlencoded\r\n", server.Request);
 		}
 
 		[Fact]
