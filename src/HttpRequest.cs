@@ -639,7 +639,7 @@ namespace WebLibrary
 			if (uri.Port == 443 || uri.Scheme.ToLower() == "https2")
 			{
 				// if there's no proxy to be used then just create an SSL stream
-				if (proxy == null || proxy.IsBypassed(new Uri("https://" + uri.Host.ToString() + (uri.Port > 0 ? ":" + uri.Port.ToString() : "") + uri.PathAndQuery)))
+				if (proxy == null || proxy.IsBypassed(new Uri("https://" + uri.Host + (uri.Port > 0 ? ":" + uri.Port.ToString() : "") + uri.PathAndQuery)))
 				{
 					// The direct TLS connection goes to the port the URI names, or 443 when it
 					// names none.
@@ -652,7 +652,7 @@ namespace WebLibrary
 					// connect.
 					Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
 
-                    Uri proxyAdress = proxy.GetProxy(new Uri("https://" + uri.Host.ToString() + (uri.Port > 0 ? ":" + uri.Port.ToString() : "") + uri.PathAndQuery));
+                    Uri proxyAdress = proxy.GetProxy(new Uri("https://" + uri.Host + (uri.Port > 0 ? ":" + uri.Port.ToString() : "") + uri.PathAndQuery));
                     
                     // resolve the proxy address
 					IPAddress ipaddr;
@@ -775,21 +775,21 @@ namespace WebLibrary
 				// otherwise create a socket connection.
 			else
 			{
-				if (proxy == null || proxy.IsBypassed(new Uri("http://" + uri.Host.ToString() + (uri.Port > 0 ? ":" + uri.Port.ToString() : "") + uri.PathAndQuery)))
+				if (proxy == null || proxy.IsBypassed(new Uri("http://" + uri.Host + (uri.Port > 0 ? ":" + uri.Port.ToString() : "") + uri.PathAndQuery)))
 				{
-					TcpClient tcpclient1 = new TcpClient(uri.Host, uri.Port>0 ? uri.Port : 80);
-					return tcpclient1.GetStream();
+					TcpClient tcpclient = new TcpClient(uri.Host, uri.Port>0 ? uri.Port : 80);
+					return tcpclient.GetStream();
 				}
 				else
 				{
 					// This flag makes WriteHeaders send an absolute request-target, which a
 					// forward proxy requires for plain HTTP.
 					ifusinghttpproxy = true;
-					Uri proxyAdress = proxy.GetProxy(new Uri("http://" + uri.Host.ToString() + (uri.Port > 0 ? ":" + uri.Port.ToString() : "") + uri.PathAndQuery));
+					Uri proxyAdress = proxy.GetProxy(new Uri("http://" + uri.Host + (uri.Port > 0 ? ":" + uri.Port.ToString() : "") + uri.PathAndQuery));
 					// The connection goes to the proxy itself, and the target host travels in the
 					// request line.
-					TcpClient tcpclient1 = new TcpClient(proxyAdress.Host, proxyAdress.Port);
-					return tcpclient1.GetStream();
+					TcpClient tcpclient = new TcpClient(proxyAdress.Host, proxyAdress.Port);
+					return tcpclient.GetStream();
 				}
 			}
 		}
