@@ -303,7 +303,6 @@ namespace WebLibrary {
         /// <param name="Names">A list to put the Names in that is to be posted on form submission</param>
         /// <param name="Values">A list to put the Values in that is to be posted on form submission</param>
         public void GetFormParameters(string SubmitName, string SubmitValue, List<string> Names, List<string> Values) {
-            System.Text.StringBuilder sb = new StringBuilder();
             HTMLElements elems = AllElements;
             HTMLElements submits = new HTMLElements();
             // Submit and image buttons are gathered first so only one of them is added after the
@@ -724,8 +723,8 @@ namespace WebLibrary {
         private int FirstWhiteSpace(string str, int pos, int length) {
             int s = str.IndexOf(' ', pos, length);
             int t = str.IndexOf('\t', pos, length);
-            int n = str.IndexOf('\r', pos, length);
-            int r = str.IndexOf('\n', pos, length);
+            int r = str.IndexOf('\r', pos, length);
+            int n = str.IndexOf('\n', pos, length);
             if (s == -1) {
                 s = 999999;
             }
